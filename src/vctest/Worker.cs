@@ -2412,10 +2412,10 @@ class Worker
                 string basePath = m_args["-basepath"];
                 string pse = "pse://signed/" + basePath + "\\local.pse";
                 string gdbm = "file://" + basePath + "\\local.gdbm";
-                if (File.Exists(basePath + "\\cfg.ini"))
+                if (File.Exists(Path.Combine(basePath, "cfg.ini")))
                 {
                     string gdbm_type = "";
-                    string[] lines = File.ReadAllLines(basePath + "\\cfg.ini", System.Text.Encoding.Default);
+                    string[] lines = File.ReadAllLines(Path.Combine(basePath, "cfg.ini"), System.Text.Encoding.Default);
                     for(int i=0; i<lines.Length; i++)
                     {
                         if (lines[i].StartsWith("local.gdbm_type="))

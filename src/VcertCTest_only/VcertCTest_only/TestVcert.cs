@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using VcpIA2;
+using Validata.PKI;
 
 delegate void CmdFuncT();
 
