@@ -62,7 +62,7 @@ namespace Validata.PKI
             CmsSignedDataGenerator gen = new CmsSignedDataGenerator(m_random);
             gen.AddSignerInfoGenerator(new SignerInfoGeneratorBuilder().Build(new Asn1SignatureFactory(SigAlg, Key(), m_random), Owner()));
             AddSigner(gen, cosigned);
-            return gen.Generate(new CmsProcessableByteArray(data), attached).GetEncoded("DER");
+            return gen.Generate(new CmsProcessableByteArray(data), attached).GetEncoded(Asn1Encodable.DL);
         }
 
         // Indefinite-length SignedData: each call gives back what the generator has written so far.
@@ -168,10 +168,10 @@ namespace Validata.PKI
                 results.Add(r);
             }
             outData = content;
-            if ((param?.Flags & CmsVerifyParameters.CmsVerifyFlags.kVerifyDeleteSignFlag) != 0 && param.SignToDelete > 0)
+            if (param != null && (param.Flags & CmsVerifyParameters.CmsVerifyFlags.kVerifyDeleteSignFlag) != 0 && param.SignToDelete > 0)
             {
                 IEnumerable<SignerInformation> kept = signers.Take(Math.Max(0, signers.Count - param.SignToDelete));
-                outData = CmsSignedData.ReplaceSigners(sd, new SignerInformationStore(kept.ToList())).GetEncoded("DER");
+                outData = CmsSignedData.ReplaceSigners(sd, new SignerInformationStore(kept.ToList())).GetEncoded(Asn1Encodable.DL);
             }
             return ok;
         }
@@ -239,7 +239,7 @@ namespace Validata.PKI
                 ContentInfo ci = ContentInfo.GetInstance(Asn1Object.FromByteArray(cms));
                 SignedData sd = SignedData.GetInstance(ci.Content);
                 ContentInfo eci = new ContentInfo(sd.EncapContentInfo.ContentType, content == null ? null : new DerOctetString(content));
-                return new ContentInfo(ci.ContentType, new SignedData(sd.DigestAlgorithms, eci, sd.Certificates, sd.CRLs, sd.SignerInfos)).GetEncoded("DER");
+                return new ContentInfo(ci.ContentType, new SignedData(sd.DigestAlgorithms, eci, sd.Certificates, sd.CRLs, sd.SignerInfos)).GetEncoded(Asn1Encodable.DL);
             }, "not a CMS signed message");
         }
 

@@ -85,7 +85,7 @@ namespace Validata.PKI
                 .Add(PkcsObjectIdentifiers.IdAASignatureTimeStampToken, resp.TimeStampToken.ToCmsSignedData().ContentInfo);
             List<SignerInformation> signers = sd.GetSignerInfos().GetSigners().ToList();
             signers[0] = SignerInformation.ReplaceUnsignedAttributes(si, attrs);
-            return CmsSignedData.ReplaceSigners(sd, new SignerInformationStore(signers)).GetEncoded("DER");
+            return CmsSignedData.ReplaceSigners(sd, new SignerInformationStore(signers)).GetEncoded(Asn1Encodable.DL);
         }
 
         public void TspBlkUrlStampCmsFile(TspRequestParameters param, string url, string inPath, string outPath)
