@@ -42,7 +42,7 @@ public class CertificateTests
         Assert.Contains("0xE0720003: the owner's key is not on the carrier", Run("-basepath " + dir + " -cmd ControlEx -ctrl 6"));
 
         string home = Environment.GetEnvironmentVariable("HOME");
-        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("vctest-home-").FullName);
+        Environment.SetEnvironmentVariable("HOME", cb.NewDir());
         try
         {
             Run("-minctx -cmd CreateProfile -in " + cb.User + " -name Профиль");

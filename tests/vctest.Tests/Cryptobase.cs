@@ -74,10 +74,16 @@ public sealed class Cryptobase : IDisposable
         return path;
     }
 
+    // A new folder inside the tests' own, removed with it
+    public string NewDir()
+    {
+        return Directory.CreateDirectory(Path.Combine(Dir, Guid.NewGuid().ToString("N"))).FullName;
+    }
+
     // A copy of a cryptobase, for the calls that change it
     public string Copy(string from)
     {
-        string to = Directory.CreateTempSubdirectory("vctest-copy-").FullName;
+        string to = NewDir();
         foreach (string f in Directory.GetFiles(from))
         {
             System.IO.File.Copy(f, Path.Combine(to, Path.GetFileName(f)));

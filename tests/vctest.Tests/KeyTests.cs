@@ -13,7 +13,7 @@ public class KeyTests
     [Fact]
     public void RequestWizardMakesKeyAndRequestThatOpensslAccepts()
     {
-        string carrier = Directory.CreateTempSubdirectory("vctest-carrier-").FullName;
+        string carrier = cb.NewDir();
         string output = Run("-minctx -cmd ExportMem -exptype 0 -out " + cb.File("req.der"), "CN=New User, O=Org\n" + carrier + "\n4321\n");
         Assert.Contains("key written to '" + carrier + "/private.key'", output);
         Assert.Contains("ENCRYPTED PRIVATE KEY", File.ReadAllText(Path.Combine(carrier, "private.key")));

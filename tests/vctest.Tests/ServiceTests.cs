@@ -70,7 +70,7 @@ public class ServiceTests
     public void TlsSessionWithNginx()
     {
         Assert.Contains("Connection refused", Run("-minctx -cmd TlsSession -url localhost"));
-        string dir = Directory.CreateTempSubdirectory("vctest-tls-").FullName;
+        string dir = cb.NewDir();
         Directory.CreateDirectory(Path.Combine(dir, "html"));
         File.WriteAllText(Path.Combine(dir, "html", "index.html"), "<html>vctest page</html>");
         File.Copy(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/nginx.conf")), Path.Combine(dir, "nginx.conf"));

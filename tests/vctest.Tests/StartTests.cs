@@ -50,7 +50,7 @@ public class StartTests
     public void RegistryProfiles()
     {
         string home = Environment.GetEnvironmentVariable("HOME");
-        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("vctest-home-").FullName);
+        Environment.SetEnvironmentVariable("HOME", cb.NewDir());
         try
         {
             Assert.Contains("Initialize error - no profile is registered", Run("-cmd EnumObjects"));
