@@ -38,7 +38,6 @@ policy = any
 unique_subject = no
 [any]
 commonName = supplied
-organizationName = optional
 [v3_ca]
 basicConstraints = critical,CA:TRUE
 keyUsage = critical,keyCertSign,cRLSign
@@ -62,7 +61,7 @@ authorityKeyIdentifier = keyid
 crlDistributionPoints = URI:http://localhost:$port/ca.crl
 EOF
 : > "$ca/index.txt"
-echo 1000 > "$ca/serial"
+echo 1002 > "$ca/serial"
 echo 01 > "$ca/crlnumber"
 
 # The root CA
@@ -71,15 +70,15 @@ ossl req -x509 -new -key "$ca/ca.key" -subj "/CN=Validata Test CA/O=Validata Tes
   -config "$ca/ca.cnf" -extensions v3_ca -out "$ca/ca.cer"
 
 # A key and request through vctest's request wizard (subject, carrier folder, PIN), then the certificate
-issue() { # DIR SUBJECT PIN EXTENSIONS
+issue() { # DIR SUBJECT PIN EXTENSIONS SERIAL
   printf '%s\n%s\n%s\n' "$2" "$1" "$3" | $VCTEST -minctx -cmd ExportFile -exptype 0 -out "$1/request.der" > "$1/export.log"
   [ -s "$1/request.der" ] || { cat "$1/export.log" >&2; exit 1; }
-  ossl req -inform DER -in "$1/request.der" -out "$1/request.pem"
-  ossl ca -batch -config "$ca/ca.cnf" -extensions "$4" -in "$1/request.pem" -out "$1/work.cer" -notext
+  ossl x509 -req -inform DER -in "$1/request.der" -CA "$ca/ca.cer" -CAkey "$ca/ca.key" -set_serial "$5" -days 365 \
+    -extfile "$ca/ca.cnf" -extensions "$4" -out "$1/work.cer"
   cp "$ca/ca.cer" "$1/"
 }
-issue "$out/user" "CN=Test User, O=Validata Test" "$pin" user
-issue "$out/responder" "CN=Test TSA, O=Validata Test" "" tsa
+issue "$out/user" "CN=Test User, O=Validata Test" "$pin" user 0x1000
+issue "$out/responder" "CN=Test TSA, O=Validata Test" "" tsa 0x1001
 
 # Test objects: a revoked, an expired and a foreign certificate, a stale and a foreign CRL
 ossl req -new -newkey gost2012_256 -pkeyopt paramset:A -nodes -keyout "$ca/other.key" -subj "/CN=Revoked User" -out "$ca/other.req"
