@@ -56,7 +56,7 @@ namespace Validata.PKI
 
         string m_lastError = "";
         bool m_full;
-        string m_psePath, m_storePath, m_keyPath, m_ldap;
+        string m_psePath, m_storePath, m_keyPath;
         List<X509Certificate> m_pse = new List<X509Certificate>();   // owner first, then the trusted roots
         List<X509Certificate> m_certs = new List<X509Certificate>();
         List<X509Crl> m_crls = new List<X509Crl>();
@@ -191,7 +191,6 @@ namespace Validata.PKI
         {
             m_psePath = UriPath(pse);
             m_storePath = UriPath(store);
-            m_ldap = ldap;
             if (!File.Exists(m_psePath))
             {
                 throw Fail(ErrNotFound, "PSE '" + m_psePath + "' not found");
