@@ -40,7 +40,7 @@ namespace Validata.PKI
     public class CRL
     {
         public string Issuer;
-        public long Number;
+        public System.Numerics.BigInteger Number;
         public DateTime LastUpdate, NextUpdate;
         public List<RevCert> RevCerts = new List<RevCert>();
     }

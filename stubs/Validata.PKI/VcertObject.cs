@@ -559,7 +559,7 @@ namespace Validata.PKI
             CRL info = new CRL
             {
                 Issuer = crl.IssuerDN.ToString(),
-                Number = number == null ? 0 : DerInteger.GetInstance(Asn1Object.FromByteArray(number.GetOctets())).LongValueExact,
+                Number = number == null ? 0 : new System.Numerics.BigInteger(DerInteger.GetInstance(Asn1Object.FromByteArray(number.GetOctets())).Value.ToByteArray(), false, true),
                 LastUpdate = crl.ThisUpdate,
                 NextUpdate = crl.NextUpdate ?? DateTime.MaxValue,
             };
@@ -766,7 +766,7 @@ namespace Validata.PKI
             SubjectPublicKeyInfo spki = new SubjectPublicKeyInfo(new AlgorithmIdentifier(RosstandartObjectIdentifiers.id_tc26_gost_3410_12_256,
                 new Gost3410PublicKeyAlgParameters(curve, RosstandartObjectIdentifiers.id_tc26_gost_3411_12_256)),
                 SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(kp.Public).PublicKey);
-            return new Pkcs10CertificationRequest(new Asn1SignatureFactory(SigAlg, kp.Private, m_random), subject, spki, null).GetEncoded();
+            return new Pkcs10CertificationRequest(new Asn1SignatureFactory(SigAlg, kp.Private, m_random), subject, spki, new DerSet()).GetEncoded();
         }
 
         public void ExportFile(ExportParameters param, string path)

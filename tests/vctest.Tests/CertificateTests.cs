@@ -81,6 +81,9 @@ public class CertificateTests
         Assert.Contains("Number.......: 1", crl);
         Assert.Contains("Serial.: 1002", crl);
         Assert.Contains("Reason.: 1", crl);
+        File.WriteAllText(cb.Ca + "/crlnumber", "0123456789ABCDEF0123\n");   // RFC 5280 allows 20 octets
+        Exec("openssl", "ca -engine gost -config " + cb.Ca + "/ca.cnf -gencrl -out " + cb.File("long.crl"));
+        Assert.Contains("Number.......: 5373003642731685151011", Run("-minctx -cmd ParseCrl -in " + cb.File("long.crl")));
     }
 
     [Fact]

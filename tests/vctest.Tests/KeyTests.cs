@@ -18,6 +18,7 @@ public class KeyTests
         Assert.Contains("key written to '" + carrier + "/private.key'", output);
         Assert.Contains("ENCRYPTED PRIVATE KEY", File.ReadAllText(Path.Combine(carrier, "private.key")));
         Assert.Contains("verify OK", Exec("openssl", "req -engine gost -inform DER -in " + cb.File("req.der") + " -verify -noout"));
+        Assert.Contains("cont [ 0 ]", Exec("openssl", "asn1parse -inform DER -in " + cb.File("req.der")));   // the attributes field
         Assert.Contains("Subject..: CN=New User,O=Org", Run("-minctx -cmd ShowRequestEx -in " + cb.File("req.der")));
 
         Assert.Contains("Operation cancelled by user.", Run("-minctx -cmd ExportFile -exptype 0 -out " + cb.File("none.der"), "\n"));
