@@ -2,12 +2,13 @@
 // (256 bit) and GOST R 34.11-2012, EnvelopedData with key agreement on the recipient's GOST key and
 // GOST 28147-89 content encryption. Left out: BouncyCastle has no GOST R 34.12-2015 cipher, so -1215mg and
 // -1215gh are a plain stand-in (the content stays GOST 28147-89); -1215mac adds the OMAC attribute as a
-// GOST 28147 MAC under the content key. Stream verifying, decrypting and message info gather the blocks
-// until the final one.
+// GOST 28147 MAC under the content key, which decryption checks. Stream verifying, decrypting and message
+// info gather the blocks until the final one.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Cms;
@@ -16,6 +17,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Macs;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.Utilities.Collections;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Store;
@@ -152,7 +154,7 @@ namespace Validata.PKI
                     X509Certificate cert = Pool(certs).FirstOrDefault(c => si.SignerID.Match(c))
                         ?? throw Fail(ErrChain, "the signer's certificate is not found");
                     r.SignerCertificate = ToInfo(cert);
-                    if (!Verifies(() => si.Verify(cert)))
+                    if (!Verifies(() => si.Verify(cert.GetPublicKey())))
                     {
                         throw Fail(ErrSignature, "the signature of '" + cert.SubjectDN + "' does not verify");
                     }
@@ -282,7 +284,7 @@ namespace Validata.PKI
         static CmsCertId CertId(X509CertStoreSelector id)
         {
             return id.SubjectKeyIdentifier != null
-                ? new CmsCertId { Type = CmsCertIdType.kCertIdKeyId, SubjectKeyId = Convert.ToHexString(id.SubjectKeyIdentifier) }
+                ? new CmsCertId { Type = CmsCertIdType.kCertIdKeyId, SubjectKeyId = Convert.ToHexString(Asn1OctetString.GetInstance(id.SubjectKeyIdentifier).GetOctets()) }
                 : new CmsCertId { Type = CmsCertIdType.kCertIdIssuerSerial, Issuer = id.Issuer.ToString(), SerialNum = id.SerialNumber.ToString(16).ToUpperInvariant() };
         }
 
@@ -365,6 +367,16 @@ namespace Validata.PKI
             }
         }
 
+        static byte[] Omac(ICipherParameters key, byte[] data)
+        {
+            Gost28147Mac mac = new Gost28147Mac();
+            mac.Init(key);
+            mac.BlockUpdate(data, 0, data.Length);
+            byte[] value = new byte[mac.GetMacSize()];
+            mac.DoFinal(value, 0);
+            return value;
+        }
+
         public byte[] CmsBlkEncryptMem(CmsEncryptParameters param, byte[] data)
         {
             CmsEnvelopedDataGenerator gen = new CmsEnvelopedDataGenerator(m_random);
@@ -372,13 +384,8 @@ namespace Validata.PKI
             Asn1CipherBuilderWithKey cipher = new Asn1CipherBuilderWithKey(new DerObjectIdentifier(CipherOid), 256, m_random);
             if ((param.Flags & CmsEncryptParameters.CmsEncryptFlags.Add1215_MAC) != 0)
             {
-                Gost28147Mac mac = new Gost28147Mac();
-                mac.Init(cipher.Key);
-                mac.BlockUpdate(data, 0, data.Length);
-                byte[] value = new byte[mac.GetMacSize()];
-                mac.DoFinal(value, 0);
                 gen.UnprotectedAttributeGenerator = new SimpleAttributeTableGenerator(new AttributeTable(new Asn1EncodableVector(
-                    new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier(OmacOid), new DerSet(new DerOctetString(value))))));
+                    new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier(OmacOid), new DerSet(new DerOctetString(Omac(cipher.Key, data)))))));
             }
             return gen.Generate(new CmsProcessableByteArray(data), cipher).ContentInfo.GetEncoded(Asn1Encodable.Der);
         }
@@ -421,7 +428,18 @@ namespace Validata.PKI
             CmsEnvelopedData ed = Guard(() => new CmsEnvelopedData(data), "not a CMS enveloped message");
             RecipientInformation ri = ed.GetRecipientInfos().GetRecipients().FirstOrDefault(r => r.RecipientID.Match(Owner()))
                 ?? throw Fail(ErrNotFound, "the message is not encrypted for '" + Owner().SubjectDN + "'");
-            return Guard(() => ri.GetContent(key), "cannot decrypt the message");
+            byte[] content = Guard(() => ri.GetContent(key), "cannot decrypt the message");
+            Org.BouncyCastle.Asn1.Cms.Attribute omac = ed.GetUnprotectedAttributes()?[new DerObjectIdentifier(OmacOid)];
+            if (omac != null)
+            {
+                // BouncyCastle keeps the content key inside the recipient: its internal GetSessionKey gives it out.
+                object cek = ri.GetType().GetMethod("GetSessionKey", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(ri, new object[] { key });
+                if (cek == null || !Arrays.FixedTimeEquals(Omac((ICipherParameters)cek, content), Asn1OctetString.GetInstance(omac.AttrValues[0]).GetOctets()))
+                {
+                    throw Fail(ErrSignature, "the message's MAC does not match");
+                }
+            }
+            return content;
         }
 
         public void CmsBlkDecryptFile(CmsDecryptParameters param, string inPath, string outPath)

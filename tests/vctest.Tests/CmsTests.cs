@@ -79,6 +79,10 @@ public class CmsTests
         string dir = cb.Copy(cb.User);
         File.Copy(Path.Combine(cb.User, "work.cer"), Path.Combine(dir, "local.pse"), true);
         Assert.Contains("no trusted chain for 'CN=Validata Test CA,O=Validata Test' (0xE0720010)", Run("-basepath " + dir + " -pin 1234 -cmd BlkAttVerifyMem -in " + sign));
+
+        // a sound signature whose signer's certificate has expired
+        Exec("openssl", "cms -engine gost -sign -binary -nodetach -outform DER -in " + data + " -signer " + cb.Ca + "/expired.cer -inkey " + cb.Ca + "/other.key -out " + cb.File("expired.p7"));
+        Assert.Matches("Sign \\[1\\]: certificate 'CN=Revoked User' is not valid on .* \\(0xE0720011\\)", Run(cb.UserCtx + " -cmd BlkAttVerifyMem -in " + cb.File("expired.p7")));
     }
 
     [Fact]
@@ -110,6 +114,9 @@ public class CmsTests
             Assert.Contains("Issuer.....: CN=Validata Test CA,O=Validata Test" + Environment.NewLine + "  Serial.....: 1000", info);
         }
         Assert.Contains("Message type: undefined", Run("-minctx -cmd BlkMsgInfMem -in " + data));
+        Exec("openssl", "cms -engine gost -sign -keyid -binary -nodetach -outform DER -in " + data + " -signer " + cb.Ca + "/revoked.cer -inkey " + cb.Ca + "/other.key -out " + cb.File("keyid.p7"));
+        string keyId = Run("-minctx -cmd ParseCert -in " + cb.Ca + "/revoked.cer").Split("KeyId........: ")[1].Substring(0, 40);
+        Assert.Contains("SubjectKeyId: " + keyId + Environment.NewLine, Run("-minctx -cmd BlkMsgInfFile -in " + cb.File("keyid.p7")));
     }
 
     [Fact]
@@ -132,6 +139,9 @@ public class CmsTests
                 Assert.Equal(File.ReadAllBytes(data), File.ReadAllBytes(cb.File("dec.bin")));
             }
         }
+        byte[] changed = File.ReadAllBytes(cb.File("enc4.p7"));
+        changed[2500] ^= 1;   // a content byte of the -1215mac message
+        Assert.Contains("0xE0720013: the message's MAC does not match", Run(cb.UserCtx + " -cmd StrDecryptMem -in " + cb.File("mac.p7", changed) + " -out " + cb.File("dec.bin")));
     }
 
     [Fact]
