@@ -78,10 +78,11 @@ namespace Validata.PKI
             TimeStampRequest req = TspRequest(param, cms);
             TimeStampResponse resp = Guard(() => new TimeStampResponse(Http(url, req.GetEncoded(), "application/timestamp-query")), "not a timestamp response");
             Guard(() => { resp.Validate(req); return true; }, "the timestamp response does not answer the request");
+            TimeStampToken token = resp.TimeStampToken ?? throw Fail(ErrData, "the timestamp was refused: " + resp.GetStatusString());
             CmsSignedData sd = ParseSigned(cms);
             SignerInformation si = FirstSigner(sd);
             Org.BouncyCastle.Asn1.Cms.AttributeTable attrs = (si.UnsignedAttributes ?? new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector()))
-                .Add(PkcsObjectIdentifiers.IdAASignatureTimeStampToken, resp.TimeStampToken.ToCmsSignedData().ContentInfo);
+                .Add(PkcsObjectIdentifiers.IdAASignatureTimeStampToken, token.ToCmsSignedData().ContentInfo);
             List<SignerInformation> signers = sd.GetSignerInfos().GetSigners().ToList();
             signers[0] = SignerInformation.ReplaceUnsignedAttributes(si, attrs);
             return CmsSignedData.ReplaceSigners(sd, new SignerInformationStore(signers)).GetEncoded(Asn1Encodable.DL);
