@@ -23,6 +23,18 @@ public class CmsTests
         return cb.File(output);
     }
 
+    // a signature that openssl makes with the key of the CA's revoked and expired certificates
+    string OpensslSign(string signer, string output, string flags = "")
+    {
+        Exec("openssl", "cms -engine gost -sign " + flags + " -binary -nodetach -outform DER -in " + data + " -signer " + cb.Ca + "/" + signer + " -inkey " + cb.Ca + "/other.key -out " + cb.File(output));
+        return cb.File(output);
+    }
+
+    static string KeyId(string cert)
+    {
+        return Run("-minctx -cmd ParseCert -in " + cert).Split("KeyId........: ")[1].Substring(0, 40);
+    }
+
     [Fact]
     public void AttachedSigningInEveryFormVerifiesInEveryForm()
     {
@@ -81,8 +93,7 @@ public class CmsTests
         Assert.Contains("no trusted chain for 'CN=Validata Test CA,O=Validata Test' (0xE0720010)", Run("-basepath " + dir + " -pin 1234 -cmd BlkAttVerifyMem -in " + sign));
 
         // a sound signature whose signer's certificate has expired
-        Exec("openssl", "cms -engine gost -sign -binary -nodetach -outform DER -in " + data + " -signer " + cb.Ca + "/expired.cer -inkey " + cb.Ca + "/other.key -out " + cb.File("expired.p7"));
-        Assert.Matches("Sign \\[1\\]: certificate 'CN=Revoked User' is not valid on .* \\(0xE0720011\\)", Run(cb.UserCtx + " -cmd BlkAttVerifyMem -in " + cb.File("expired.p7")));
+        Assert.Matches("Sign \\[1\\]: certificate 'CN=Revoked User' is not valid on .* \\(0xE0720011\\)", Run(cb.UserCtx + " -cmd BlkAttVerifyMem -in " + OpensslSign("expired.cer", "expired.p7")));
     }
 
     [Fact]
@@ -114,9 +125,7 @@ public class CmsTests
             Assert.Contains("Issuer.....: CN=Validata Test CA,O=Validata Test" + Environment.NewLine + "  Serial.....: 1000", info);
         }
         Assert.Contains("Message type: undefined", Run("-minctx -cmd BlkMsgInfMem -in " + data));
-        Exec("openssl", "cms -engine gost -sign -keyid -binary -nodetach -outform DER -in " + data + " -signer " + cb.Ca + "/revoked.cer -inkey " + cb.Ca + "/other.key -out " + cb.File("keyid.p7"));
-        string keyId = Run("-minctx -cmd ParseCert -in " + cb.Ca + "/revoked.cer").Split("KeyId........: ")[1].Substring(0, 40);
-        Assert.Contains("SubjectKeyId: " + keyId + Environment.NewLine, Run("-minctx -cmd BlkMsgInfFile -in " + cb.File("keyid.p7")));
+        Assert.Contains("SubjectKeyId: " + KeyId(cb.Ca + "/revoked.cer") + Environment.NewLine, Run("-minctx -cmd BlkMsgInfFile -in " + OpensslSign("revoked.cer", "keyid.p7", "-keyid")));
     }
 
     [Fact]
@@ -149,7 +158,7 @@ public class CmsTests
     {
         string dir = cb.Copy(cb.User), ctx = "-basepath " + dir + " -pin 1234";
         Run(ctx + " -cmd ImportFile -imptype 0 -in " + cb.Responder + "/work.cer");
-        string keyId = Run("-minctx -cmd ParseCert -in " + cb.Responder + "/work.cer").Split("KeyId........: ")[1].Substring(0, 40);
+        string keyId = KeyId(cb.Responder + "/work.cer");
         Run(ctx + " -cmd StrEncryptMem -reckeyid " + keyId + " -in " + data + " -out " + cb.File("other.p7"));
         Assert.Contains("0xE0720004: the message is not encrypted for 'CN=Test User,O=Validata Test'", Run(ctx + " -cmd BlkDecryptMem -in " + cb.File("other.p7") + " -out " + cb.File("x.bin")));
         Run(cb.ResponderCtx + " -cmd BlkDecryptFile -in " + cb.File("other.p7") + " -out " + cb.File("theirs.bin"));
