@@ -1403,7 +1403,7 @@ class Worker
         int delSignCount = GetOptIntParam("-delsign", "Number of signs to delete", 0);
         CmsVerifyParameters verifyParam = GetVerifyParams(delSignCount);
         VerifyResultCollection verifyResults;
-        bool bres = m_ctx.CmsBlkDetVerifyFile(verifyParam, dataPath, signPath, outPath, out verifyResults);
+        bool bres = m_ctx.CmsStrDetVerifyFile(verifyParam, dataPath, signPath, outPath, out verifyResults);
         PrintVerifyResult(bres, ref verifyResults);
     }
 

@@ -231,6 +231,11 @@ namespace Validata.PKI
             return all != null && CmsBlkDetVerifyMem(ctx.verifyParam, all, ctx.sign, out outData, out results);
         }
 
+        public bool CmsStrDetVerifyFile(CmsVerifyParameters param, string dataPath, string signPath, string outPath, out VerifyResultCollection results)
+        {
+            return CmsBlkDetVerifyFile(param, dataPath, signPath, outPath, out results);
+        }
+
         // ---- attach / detach ----
 
         byte[] Rewrap(byte[] cms, byte[] content)
