@@ -1121,7 +1121,7 @@ class Worker
         while (!bFinal)
         {
             int len = inStream.Read(block, 0, block.Length);
-            bFinal = (len < block.Length);
+            bFinal = (len == 0 || len < block.Length);
             if (bFinal)
             {
                 Array.Resize(ref block, len);
@@ -1183,7 +1183,7 @@ class Worker
         while (!bFinal)
         {
             int len = inStream.Read(block, 0, block.Length);
-            bFinal = (len < block.Length);
+            bFinal = (len == 0 || len < block.Length);
             if (bFinal)
             {
                 Array.Resize(ref block, len);
@@ -1292,7 +1292,7 @@ class Worker
         while (!bFinal)
         {
             int len = inStream.Read(block, 0, block.Length);
-            bFinal = (len < block.Length);
+            bFinal = (len == 0 || len < block.Length);
             if (bFinal)
             {
                 Array.Resize(ref block, len);
@@ -1376,7 +1376,7 @@ class Worker
         while (!bFinal)
         {
             int len = inStream.Read(block, 0, block.Length);
-            bFinal = (len < block.Length);
+            bFinal = (len == 0 || len < block.Length);
             if (bFinal)
             {
                 Array.Resize(ref block, len);
@@ -1484,7 +1484,7 @@ class Worker
         while (!bFinal)
         {
             int len = inStream.Read(block, 0, block.Length);
-            bFinal = (len < block.Length);
+            bFinal = (len == 0 || len < block.Length);
             if (bFinal)
             {
                 Array.Resize(ref block, len);
@@ -1542,7 +1542,7 @@ class Worker
         while (!bFinal)
         {
             int len = inStream.Read(block, 0, block.Length);
-            bFinal = (len < block.Length);
+            bFinal = (len == 0 || len < block.Length);
             if (bFinal)
             {
                 Array.Resize(ref block, len);

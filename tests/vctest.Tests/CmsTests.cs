@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 using static Cryptobase;
 
@@ -151,6 +152,28 @@ public class CmsTests
         byte[] changed = File.ReadAllBytes(cb.File("enc4.p7"));
         changed[2500] ^= 1;   // a content byte of the -1215mac message
         Assert.Contains("0xE0720013: the message's MAC does not match", Run(cb.UserCtx + " -cmd StrDecryptMem -in " + cb.File("mac.p7", changed) + " -out " + cb.File("dec.bin")));
+    }
+
+    [Fact]
+    public void StreamFormsEndOnAnEmptyFile()
+    {
+        string empty = cb.File("empty.bin", new byte[0]);
+        string[] runs = {
+            "StrAttSignMem -in " + empty + " -out " + cb.File("empty-att.p7"),
+            "StrAttVerifyMem -in " + cb.File("empty-att.p7") + " -out " + cb.File("empty-out.bin"),
+            "StrDetSignMem -data " + empty + " -out " + cb.File("empty-det.p7"),
+            "StrDetVerifyMem -data " + empty + " -in " + cb.File("empty-det.p7"),
+            "StrEncryptMem -in " + empty + " -out " + cb.File("empty-enc.p7"),
+            "StrDecryptMem -in " + cb.File("empty-enc.p7") + " -out " + cb.File("empty-dec.bin"),
+        };
+        foreach (string run in runs)
+        {
+            Task<string> task = Task.Run(() => Run(cb.UserCtx + " -cmd " + run));
+            Assert.True(task.Wait(TimeSpan.FromSeconds(60)), run + " does not end");
+            Assert.Contains("All done", task.Result);
+        }
+        Assert.Empty(File.ReadAllBytes(cb.File("empty-out.bin")));
+        Assert.Empty(File.ReadAllBytes(cb.File("empty-dec.bin")));
     }
 
     [Fact]
