@@ -738,14 +738,14 @@ class Worker
     public void CreateCertStore()
     {
         string baseDir = GetDirParamPath("-in", "Folder with objects");
-        string[] certDiles = Directory.GetFiles(baseDir, "*.cer");
+        string[] certFiles = Directory.GetFiles(baseDir, "*.cer");
         string[] crlFiles = Directory.GetFiles(baseDir, "*.crl");
 
         memblockCollection certs = new memblockCollection();
         memblockCollection crls = new memblockCollection();
 
         bool bFoundWorkCert = false;
-        foreach (string f in certDiles)
+        foreach (string f in certFiles)
         {
             if (f.EndsWith("work.cer"))
             {
@@ -764,7 +764,7 @@ class Worker
             Console.WriteLine("No *.crl files found.");
             return;
         }
-        foreach (string f in certDiles)
+        foreach (string f in certFiles)
         {
             if (!f.EndsWith("work.cer"))
             {
