@@ -46,15 +46,15 @@ class TestVcert
         return outDict;
     }
 
-    static void Main(string[] stringArguments)
+    static void Main(string[] args)
     {
-        Dictionary<string, string> nArgs = ParseArguments(stringArguments);
+        Dictionary<string, string> argsMap = ParseArguments(args);
 
-        if (nArgs.ContainsKey("-h") || nArgs.ContainsKey("--help")) {
+        if (argsMap.ContainsKey("-h") || argsMap.ContainsKey("--help")) {
             new Worker().PrintHelp();
             return;
         }
-        if (!nArgs.ContainsKey("-cmd")) {
+        if (!argsMap.ContainsKey("-cmd")) {
             Console.WriteLine("No command specified.");
             new Worker().PrintHelp();
             return;
@@ -62,39 +62,39 @@ class TestVcert
 
         // Threads count
         uint nThreadsCount = 1;         // default 
-        if (string.Equals(nArgs["-cmd"], "speed", StringComparison.OrdinalIgnoreCase)
-            && nArgs.ContainsKey("-threads")) {
-            uint.TryParse(nArgs["-threads"], out nThreadsCount);
+        if (string.Equals(argsMap["-cmd"], "speed", StringComparison.OrdinalIgnoreCase)
+            && argsMap.ContainsKey("-threads")) {
+            uint.TryParse(argsMap["-threads"], out nThreadsCount);
         }
 
         // Single-thread run
         if (nThreadsCount < 2) {
-                Worker nWorker = new Worker(nArgs, 0);
-                nWorker.DoWork();
+                Worker worker = new Worker(argsMap, 0);
+                worker.DoWork();
                 return;
             }
 
 
         // Multi-thread run
-        Worker[] elWorkers = new Worker[nThreadsCount];
+        Worker[] workers = new Worker[nThreadsCount];
         for (uint i = 0; i < nThreadsCount; i++) {
-            elWorkers[i] = new Worker(nArgs, i);
+            workers[i] = new Worker(argsMap, i);
             // init context object in main thread - do no init in all running threads
-            if (!elWorkers[i].InitializeContext()) {
+            if (!workers[i].InitializeContext()) {
                 // Console output is already done
                 return;
             }
         }
 
-        Thread[] elThreads = new Thread[nThreadsCount];
+        Thread[] threads = new Thread[nThreadsCount];
         for (uint i = 0; i < nThreadsCount; i++) {
-            elThreads[i] = new Thread(elWorkers[i].DoWork);
-            elThreads[i].Start();
+            threads[i] = new Thread(workers[i].DoWork);
+            threads[i].Start();
         }
 
         // wait for all threads
         for (uint i = 0; i < nThreadsCount; i++) {
-            elThreads[i].Join();
+            threads[i].Join();
         }
 
         Console.WriteLine("All threads finished execution.");
